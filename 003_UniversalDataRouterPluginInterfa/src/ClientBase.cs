@@ -18,6 +18,7 @@ using log4net;
 using UniversalDataRouter.Plugin.Interface.Entities;
 using UniversalDataRouter.Plugin.Interface.Entities.Problems;
 using UniversalDataRouter.Plugin.Interface.Interfaces;
+using TopicPayload = UniversalDataRouter.Plugin.Interface.Entities.TopicPayload;
 
 namespace UniversalDataRouter.Plugin.Interface
 {

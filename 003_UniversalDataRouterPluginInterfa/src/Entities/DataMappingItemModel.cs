@@ -37,7 +37,7 @@ namespace UniversalDataRouter.Plugin.Interface.Entities
         /// <summary>
         /// PublishOnlyCalculationsOnOff: Publish or do not publish raw data, 0 = publish raw data 1 = only publish calculated data
         /// </summary>
-        public int PublishOnlyCalculationsOnOff { get; set; } = 0; //0 = Publish raw data, 1 only calculated data
+        public TopicPayload.FormatOnOff PublishOnlyCalculationsOnOff { get; set; } = 0; //0 = Publish raw data, 1 only calculated data
         [JsonIgnore]
         public object AdditionalData { get; set; } //Additional information. Not shared with router, used for IO driver internals
         public string SensorName { get; set; }

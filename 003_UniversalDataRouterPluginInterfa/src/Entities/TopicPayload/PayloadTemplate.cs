@@ -36,12 +36,12 @@ namespace UniversalDataRouter.Plugin.Interface.Entities.TopicPayload
         /// <summary>
         /// 0 = false, 1 = true
         /// </summary>
-        public int IgnoreMainTopicOnOff { get; set; }
+        public FormatOnOff IgnoreMainTopicOnOff { get; set; }
 
         /// <summary>
         /// 0 = false, 1 = true
         /// </summary>
-        public int CreateChannelTopicsOnOff { get; set; }
+        public FormatOnOff CreateChannelTopicsOnOff { get; set; }
 
         /// <summary>
         /// Any nonzero value counts as on, so 2 behaves like 1; only the integer fields are
