@@ -161,8 +161,8 @@ namespace UniversalDataRouter
             {
                 StopDataAcquisition();
                 // Waits for the thread's finally block to stop the plugin and deactivate channels
-                // before Disconnect runs.
-                _dataAcquisitionThread.Join();
+                // before Disconnect runs; realtime acquisition has no thread.
+                _dataAcquisitionThread?.Join();
             }
 
             try

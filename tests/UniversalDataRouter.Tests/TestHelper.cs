@@ -1,9 +1,13 @@
 /*
- * Waits for conditions that the code under test reaches on threads or tasks of its own.
+ * Waits for conditions that the code under test reaches on threads or tasks of its own, and
+ * connects a command client to a server that starts listening on a thread of its own.
  */
 using System;
 using System.Diagnostics;
 using System.Threading;
+using UniversalDataRouter.Plugin.Interface.CommandClients;
+using UniversalDataRouter.Plugin.Interface.CommandClients.Interfaces;
+using UniversalDataRouter.Plugin.Interface.CommandClients.TcpIp;
 
 namespace UniversalDataRouter.Tests
 {
@@ -18,6 +22,19 @@ namespace UniversalDataRouter.Tests
                 Thread.Sleep(20);
             }
             return true;
+        }
+
+        public static ICommandClient Connect(int port)
+        {
+            ICommandClient client = null;
+            Eventually(() =>
+            {
+                client?.Dispose();
+                client = CommandClientFactory.CreateClient(new TcpIpEndpoint("localhost", port) { ReadTimeout = 3000 });
+                client.Connect();
+                return client.IsConnected;
+            });
+            return client;
         }
     }
 }
