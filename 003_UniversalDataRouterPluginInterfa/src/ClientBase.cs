@@ -180,6 +180,8 @@ namespace UniversalDataRouter.Plugin.Interface
                     {
                         isOk = OnPublishTopic(topic, topic.Path, topic.PayloadTemplate.GetFormattedTopicPayload(topicData), problemlist);
                     }
+
+                    EnqueueTransmissionProblems(problemlist);
                 });
             }
 
