@@ -75,11 +75,15 @@ namespace UniversalDataRouter.Tests
             {
                 Assert.Equal("DEV2_Temperature,degC;DEV2_Pressure,bar", client.ExecuteQuery("CHANNELS?"));
                 Assert.Equal("OK", client.ExecuteQuery("START;dev2_pressure"));
-                device.WriteLine("1,10");
-                device.WriteLine("2,20");
-                Assert.True(Eventually(() => client.ExecuteQuery("COUNT?") == "2"));
+                // The polling thread starts the plugin on its own, so the device keeps sending.
+                var sent = 0;
+                Assert.True(Eventually(() =>
+                {
+                    device.WriteLine($"{++sent},{sent}0");
+                    return int.Parse(client.ExecuteQuery("COUNT?")) >= 2;
+                }));
                 var data = client.ExecuteQuery("DATA?");
-                Assert.Matches(@"^[0-9.]+,10;[0-9.]+,20$", data);
+                Assert.Matches(@"^([0-9.]+,[0-9]+0;)+[0-9.]+,[0-9]+0$", data);
                 var timestamp = double.Parse(data.Split(',')[0], System.Globalization.CultureInfo.InvariantCulture);
                 Assert.InRange(timestamp, DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 10, DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 1);
                 Assert.Equal("OK", client.ExecuteQuery("STOP"));
