@@ -42,6 +42,7 @@ namespace RouterHost
         {
             problems = null;
             object data;
+            double[,] rows;
             switch (method)
             {
                 case "Initialize":
@@ -63,11 +64,11 @@ namespace RouterHost
                 case "Transmit" when argument == null:
                     return router.Transmit(out problems);
                 case "Transmit":
-                    data = ParseRows(argument);
-                    return router.Transmit(8, ((double[,])data).GetLength(0), ((double[,])data).GetLength(1), ref data, out problems);
+                    data = rows = ParseRows(argument);
+                    return router.Transmit(8, rows.GetLength(0), rows.GetLength(1), ref data, out problems);
                 case "TransmitMultipleChannels":
-                    data = ParseRows(argument);
-                    return router.TransmitMultipleChannels(8, ((double[,])data).GetLength(0), ((double[,])data).GetLength(1), ref data, out problems);
+                    data = rows = ParseRows(argument);
+                    return router.TransmitMultipleChannels(8, rows.GetLength(0), rows.GetLength(1), ref data, out problems);
                 case "TransmitSingleChannel":
                 case "TransmitTimeChannel":
                     var parts = argument.Split(' ');

@@ -4,7 +4,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Net.Sockets;
 using System.Threading;
 using UniversalDataRouter.CatmanAddIns;
 using UniversalDataRouter.Entities;
@@ -30,19 +29,6 @@ namespace UniversalDataRouter.Tests
             protected override void OnStart() => Hooks.Add("OnStart");
 
             protected override void AfterNewDaqProject() => Hooks.Add("AfterNewDaqProject");
-        }
-
-        private static bool Refused(int port)
-        {
-            try
-            {
-                new TcpClient("localhost", port).Dispose();
-                return false;
-            }
-            catch (SocketException)
-            {
-                return true;
-            }
         }
 
         [Fact]

@@ -5,10 +5,9 @@
  */
 using System;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using catmanHost;
 using UniversalDataRouter.CatmanAddIns;
+using static UniversalDataRouter.Tests.TestHelper;
 
 namespace UniversalDataRouter.Tests
 {
@@ -51,14 +50,5 @@ namespace UniversalDataRouter.Tests
         public Ribbon Ribbon { get; } = new Ribbon();
 
         public CatmanRpcAddIn AddIn { get; } = new CatmanRpcAddIn();
-
-        public static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
     }
 }

@@ -16,10 +16,10 @@ namespace UniversalDataRouter.Tests
     [Collection("Router")]
     public class ExternalDeviceTests : IDisposable
     {
-        private readonly int _realtimePort = CatmanHostSetup.FreePort();
-        private readonly int _polledPort = CatmanHostSetup.FreePort();
-        private readonly int _realtimeDevicePort = CatmanHostSetup.FreePort();
-        private readonly int _polledDevicePort = CatmanHostSetup.FreePort();
+        private readonly int _realtimePort = FreePort();
+        private readonly int _polledPort = FreePort();
+        private readonly int _realtimeDevicePort = FreePort();
+        private readonly int _polledDevicePort = FreePort();
         private readonly string _settingsFile = Path.Combine(new Router().CommonDataPath, "ExternalDevicesSettings.json");
 
         public ExternalDeviceTests()
@@ -93,11 +93,7 @@ namespace UniversalDataRouter.Tests
 
             router.Terminate();
             Assert.Throws<SocketException>(() => new TcpClient("localhost", _realtimePort));
-            Assert.True(Eventually(() =>
-            {
-                try { new TcpClient("localhost", _polledDevicePort).Dispose(); return false; }
-                catch (SocketException) { return true; }
-            }));
+            Assert.True(Eventually(() => Refused(_polledDevicePort)));
         }
 
         [Fact]
@@ -107,7 +103,7 @@ namespace UniversalDataRouter.Tests
             Assert.True(router.Initialize("{", out var problems));
             Assert.Equal(new[] { "Parsing router configuration failed" }, ProblemMessages(problems));
 
-            var port = CatmanHostSetup.FreePort();
+            var port = FreePort();
             Assert.False(router.Initialize(Configuration($"{{ 'Identifier': 'DEV1', 'Plugin': 'FileProducer', 'Port': {port} }}, {{ 'Identifier': 'DEV3', 'Plugin': 'LineDevice', 'Port': {port} }}"), out problems));
             Assert.Equal(new[] { "Wrong plugin interface type", "Create new consumer client plugin instance failed" }, ProblemMessages(problems));
 

@@ -17,7 +17,7 @@ namespace UniversalDataRouter.Tests
     public class RouterTests
     {
         private readonly string _output = Path.Combine(Path.GetTempPath(), "router-" + Guid.NewGuid().ToString("N") + ".txt");
-        private readonly int _echoPort = CatmanHostSetup.FreePort();
+        private readonly int _echoPort = FreePort();
 
         private string Settings => @"{
   'FileProducer': {

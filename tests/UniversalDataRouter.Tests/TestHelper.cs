@@ -1,9 +1,12 @@
 /*
- * Waits for conditions that the code under test reaches on threads or tasks of its own, and
- * connects a command client to a server that starts listening on a thread of its own.
+ * Waits for conditions that the code under test reaches on threads or tasks of its own, connects a
+ * command client to a server that starts listening on a thread of its own, and finds free and
+ * closed loopback ports.
  */
 using System;
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using UniversalDataRouter.Plugin.Interface.CommandClients;
 using UniversalDataRouter.Plugin.Interface.CommandClients.Interfaces;
@@ -35,6 +38,28 @@ namespace UniversalDataRouter.Tests
                 return client.IsConnected;
             });
             return client;
+        }
+
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        public static bool Refused(int port)
+        {
+            try
+            {
+                new TcpClient("localhost", port).Dispose();
+                return false;
+            }
+            catch (SocketException)
+            {
+                return true;
+            }
         }
     }
 }
