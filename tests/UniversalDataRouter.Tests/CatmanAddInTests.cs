@@ -12,6 +12,7 @@ using static UniversalDataRouter.Tests.TestHelper;
 
 namespace UniversalDataRouter.Tests
 {
+    [Collection("Router")]
     public class CatmanAddInTests
     {
         private class RecordingAddIn : CatmanRpcAddIn

@@ -62,7 +62,7 @@ namespace UniversalDataRouter.Tests
         {
             var listener = StartListener();
             var peer = Peer(listener, "VALUE?\n", "1.23\nrest");
-            using (var client = CommandClientFactory.CreateClient(new TcpIpEndpoint("localhost", ((IPEndPoint)listener.LocalEndpoint).Port)))
+            using (var client = CommandClientFactory.CreateClient(new TcpIpEndpoint("localhost", ((IPEndPoint)listener.LocalEndpoint).Port) { ConnectionTimeout = 3000 }))
             {
                 client.Connect();
                 Assert.True(client.IsConnected);
@@ -78,7 +78,7 @@ namespace UniversalDataRouter.Tests
         public void TcpClient_GivesNull_WhenThePeerClosesBeforeReplying()
         {
             var listener = StartListener();
-            var endpoint = new TcpIpEndpoint("localhost", ((IPEndPoint)listener.LocalEndpoint).Port) { ResponseTerminationSequence = "\r\n" };
+            var endpoint = new TcpIpEndpoint("localhost", ((IPEndPoint)listener.LocalEndpoint).Port) { ConnectionTimeout = 3000, ResponseTerminationSequence = "\r\n" };
             var peer = Peer(listener, "\n", null);
             using (var client = CommandClientFactory.CreateClient(endpoint))
             {

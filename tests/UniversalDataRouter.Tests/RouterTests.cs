@@ -1,6 +1,9 @@
 /*
  * The Router used as its COM host uses it, with the stand-in plugins that the build put into the
  * common data folder: the producer writes each message as a line "<topic> <payload>" of a file.
+ * Every test class that makes a Router, also through the catman add-in, is in the collection
+ * "Router": Initialize fills the plugin factory's static registry, which is not made for calls
+ * from parallel threads.
  */
 using System;
 using System.Collections.Generic;
