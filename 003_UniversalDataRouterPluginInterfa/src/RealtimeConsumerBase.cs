@@ -4,7 +4,7 @@
  * first and then calls CreateChannelMapping, which numbers the channels and adds each one through
  * AddMappedChannel. StartRealtimeReceiver then starts the thread, which calls
  * ReadRealtimeDataMeasurements over and over until its token is cancelled or an exception ends it.
- * StopRealtimeReceiver aborts, cancels and joins that thread. RemoveInactiveMeasurement pairs the
+ * StopRealtimeReceiver cancels, aborts and joins that thread. RemoveInactiveMeasurement pairs the
  * position of each channel in the table with the position of each value in a measurement.
  */
 using System;
@@ -190,12 +190,12 @@ namespace UniversalDataRouter.Plugin.Interface
         {
             try
             {
-                // Abort comes first and interrupts even a read that ignores the token. Cancel then
-                // marks the loop as done, and Join blocks with no timeout until the finally block
-                // has run. If the receiver was never started, all three calls are skipped and the
-                // method returns true.
-                _realtimeThread?.Abort();
+                // Cancel comes first and marks the loop as done while the thread has not yet
+                // disposed the token source. Abort then interrupts even a read that ignores the
+                // token, and Join blocks with no timeout until the finally block has run. If the
+                // receiver was never started, all three calls are skipped and the method returns true.
                 _realtimeCts?.Cancel();
+                _realtimeThread?.Abort();
                 _realtimeThread?.Join();
             }
             catch (Exception ex)

@@ -119,6 +119,23 @@ namespace UniversalDataRouter.Tests
         }
 
         [Fact]
+        public void Disconnect_StopsTheRealtimeReceiverOfADevicePlugin_WithoutProblems()
+        {
+            var router = new Router();
+            var devicePort = FreePort();
+            Assert.True(router.Initialize());
+            // Stopping races with the receiver thread's own exit, so a few rounds are run.
+            for (var round = 0; round < 20; round++)
+            {
+                Assert.True(router.Configure("{ 'LineDevice': { 'DaqSettings': { 'SampleRate': 0 }, 'Options': {}, 'Channels': [ { 'Name': 'A', 'Unit': 'V' } ], 'Port': " + devicePort + " } }", out var problems), problems);
+                Assert.True(router.Connect(out problems), problems);
+                Assert.True(Eventually(() => !Refused(devicePort)));
+                Assert.True(router.Disconnect(out problems), problems);
+                Assert.Empty(ProblemMessages(problems));
+            }
+        }
+
+        [Fact]
         public void Transmit_PublishesTopicPayloads_WithStatisticsChannelTopicsAndCalculations()
         {
             var router = NewRouter();
