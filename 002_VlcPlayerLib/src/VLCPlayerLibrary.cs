@@ -96,6 +96,11 @@ namespace VlcPlayerLib
         /// </summary>
         private nint _attemptedNewWindowPointer = IntPtr.Zero;
         private string _attemptedNewVideoPath = string.Empty;
+        /// <summary>
+        /// Held by each TryRun task while its action runs and by Dispose, so the engine and player
+        /// are never released under a running action.
+        /// </summary>
+        private readonly object _runLock = new object();
 
         public VlcPlayer()
         {
@@ -120,17 +125,21 @@ namespace VlcPlayerLib
 
         public void Dispose()
         {
-            // Flags are cleared first so CanProceed turns false and later TryRun calls do nothing.
-            // Initialize also refuses to run again once IsDisposed is set.
-            IsInitialized = false;
-            IsDisposed = true;
+            // Waits for a running TryRun action. Flags are cleared first so CanProceed turns false
+            // and later TryRun calls do nothing. Initialize also refuses to run again once
+            // IsDisposed is set.
+            lock (_runLock)
+            {
+                IsInitialized = false;
+                IsDisposed = true;
 
-            // The player is released before the LibVLC instance it was created from.
-            _mediaPlayer?.Dispose();
-            _mediaPlayer = null;
+                // The player is released before the LibVLC instance it was created from.
+                _mediaPlayer?.Dispose();
+                _mediaPlayer = null;
 
-            _libVLC?.Dispose();
-            _libVLC = null;
+                _libVLC?.Dispose();
+                _libVLC = null;
+            }
         }
 
         [DllImport("libvlc", CallingConvention = CallingConvention.Cdecl)]
@@ -373,13 +382,17 @@ namespace VlcPlayerLib
                 // to the player.
                 newMedia.Parse(MediaParseOptions.ParseLocal).Wait();
                 _mediaPlayer!.Media = newMedia;
+                // The player holds the media by a reference of its own, which it releases when the
+                // next media replaces it or when the player is disposed.
+                newMedia.Dispose();
             },
             true);
         }
 
         /// <summary>
-        /// The action runs without waiting on a thread-pool task. A failure only updates
-        /// LastExceptionMessage, and methodName takes the calling member's name automatically.
+        /// The action runs without waiting on a thread-pool task, and is skipped there once Dispose
+        /// has run. A failure only updates LastExceptionMessage, and methodName takes the calling
+        /// member's name automatically.
         /// </summary>
         private void TryRun(System.Action action, bool canSkipProceedCheck = false, [CallerMemberName] string? methodName = null)
         {
@@ -388,11 +401,17 @@ namespace VlcPlayerLib
 
             Task.Run(() =>
             {
-                try
+                lock (_runLock)
                 {
-                    action.Invoke();
+                    if (IsDisposed)
+                        return;
+
+                    try
+                    {
+                        action.Invoke();
+                    }
+                    catch (System.Exception ex) { LastExceptionMessage = GetExceptionMessage(ex, methodName); }
                 }
-                catch (System.Exception ex) { LastExceptionMessage = GetExceptionMessage(ex, methodName); }
             });
         }
 

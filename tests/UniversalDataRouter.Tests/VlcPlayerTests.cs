@@ -117,6 +117,17 @@ namespace UniversalDataRouter.Tests
             Assert.False(_player.IsPlaying);
             Assert.Equal(-1, _player.VideoLengthTotalMilliseconds);
             Assert.Equal(string.Empty, _player.LastExceptionMessage);
+
+            // Disposed while Initialize's task makes the engine: nothing is left initialized.
+            for (var round = 0; round < 20; round++)
+            {
+                var early = new VlcPlayer();
+                early.Initialize();
+                Thread.Sleep(round % 4);
+                early.Dispose();
+                Thread.Sleep(50);
+                Assert.False(early.IsInitialized);
+            }
         }
     }
 }
