@@ -146,8 +146,8 @@ namespace UniversalDataRouter.Plugin.Interface
                 }
 
                 // Each topic is published on its own task, which this method does not await. The
-                // returned value is computed before these tasks finish and reflects only the
-                // format checks made above.
+                // returned value is read before most of these tasks finish; a task can only turn
+                // it false, so it never hides a failed format check.
                 Task.Run(() =>
                 {
                     var problemlist = new List<IPluginProblem>();
@@ -173,12 +173,12 @@ namespace UniversalDataRouter.Plugin.Interface
                                 fullTopic = fullTopic.Remove(0, charPosition);
                             }
 
-                            isOk = OnPublishTopic(topic, fullTopic, topic.PayloadTemplate.GetFormattedTopicPayload(data), problemlist);
+                            if (!OnPublishTopic(topic, fullTopic, topic.PayloadTemplate.GetFormattedTopicPayload(data), problemlist)) isOk = false;
                         }
                     }
                     else
                     {
-                        isOk = OnPublishTopic(topic, topic.Path, topic.PayloadTemplate.GetFormattedTopicPayload(topicData), problemlist);
+                        if (!OnPublishTopic(topic, topic.Path, topic.PayloadTemplate.GetFormattedTopicPayload(topicData), problemlist)) isOk = false;
                     }
 
                     EnqueueTransmissionProblems(problemlist);
@@ -312,11 +312,10 @@ namespace UniversalDataRouter.Plugin.Interface
                 Task.Run(() =>
                 {
                     var problemlist = new List<IPluginProblem>();
-                    isOk = OnPublishBinary(topic, topic.Path, channelSamples, problemlist);
-                    // The subclass's problems are added to the caller's list, and the whole list
-                    // is then queued for the controller.
-                    problems.AddRange(problemlist);
-                    EnqueueTransmissionProblems(problems);
+                    if (!OnPublishBinary(topic, topic.Path, channelSamples, problemlist)) isOk = false;
+                    // Only this task's problems are queued for the controller; the caller's list
+                    // stays with the caller, which reads it while the task may still run.
+                    EnqueueTransmissionProblems(problemlist);
                 });
             }
 
@@ -352,9 +351,8 @@ namespace UniversalDataRouter.Plugin.Interface
                 Task.Run(() =>
                 {
                     var problemlist = new List<IPluginProblem>();
-                    isOk = OnPublishBinary(topic, topic.Path, samples, problemlist);
-                    problems.AddRange(problemlist);
-                    EnqueueTransmissionProblems(problems);
+                    if (!OnPublishBinary(topic, topic.Path, samples, problemlist)) isOk = false;
+                    EnqueueTransmissionProblems(problemlist);
                 });
             }
 

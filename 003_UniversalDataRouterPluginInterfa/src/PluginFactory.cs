@@ -64,7 +64,7 @@ namespace UniversalDataRouter.Plugin.Interface
                 // and open generic types; the per-type catches below skip those that cannot be
                 // created.
                 foreach (var type in _Assemblies
-                             .SelectMany(assembly => assembly.GetTypes(), (assembly, type) => new { assembly, type })
+                             .SelectMany(GetLoadableTypes, (assembly, type) => new { assembly, type })
                              .Where(c => typeof(IPlugin).IsAssignableFrom(c.type))
                              .Select(c => c.type))
                 {
@@ -82,13 +82,16 @@ namespace UniversalDataRouter.Plugin.Interface
                     {
                         _Log.Warn($"Could not create interface plugin: {type.FullName}", e);
                     }
+                    catch (TargetInvocationException e)
+                    {
+                        _Log.Warn($"Could not create plugin: {type.FullName}", e);
+                    }
                 }
             }
             catch (Exception exception)
             {
-                // An exception from the type scan, for example from GetTypes on an assembly whose
-                // types cannot all load, ends the whole scan, and only the plugins created up to
-                // that point are returned.
+                // Any other exception from the type scan ends the whole scan, and only the plugins
+                // created up to that point are returned.
                 _Log.Error("Could not create all loaded plugins", exception);
             }
 
@@ -125,6 +128,23 @@ namespace UniversalDataRouter.Plugin.Interface
             }
 
             return plugin;
+        }
+
+        /// <summary>
+        ///     Gets the types of an assembly; when some of them cannot load, the others are scanned.
+        /// </summary>
+        /// <param name="assembly">The loaded plugin assembly.</param>
+        private static IEnumerable<Type> GetLoadableTypes(Assembly assembly)
+        {
+            try
+            {
+                return assembly.GetTypes();
+            }
+            catch (ReflectionTypeLoadException e)
+            {
+                _Log.Warn($"Could not load all types from: {assembly.FullName}", e);
+                return e.Types.Where(type => type != null);
+            }
         }
 
         /// <summary>

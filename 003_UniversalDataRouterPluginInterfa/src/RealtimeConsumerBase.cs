@@ -127,13 +127,15 @@ namespace UniversalDataRouter.Plugin.Interface
         {
             try
             {
-                // The token source is created inside the thread body, so _realtimeCts stays null
-                // until the new thread has actually begun to run.
+                // The token source is created before the thread starts, so a stop right after this
+                // call cancels it. The previous run's source is disposed here rather than by its
+                // thread, so a stop after the loop has ended can still cancel it.
+                _realtimeCts?.Dispose();
+                _realtimeCts = new CancellationTokenSource();
                 _realtimeThread = new Thread(() =>
                 {
                     try
                     {
-                        _realtimeCts = new CancellationTokenSource();
                         _log.Info("Reading realtime measurement blocks started");
 
                         // The loop ends only through cancellation or an exception. Each call to
@@ -157,12 +159,9 @@ namespace UniversalDataRouter.Plugin.Interface
                     }
                     finally
                     {
-                        // The thread disposes its own token source on every exit path, including
-                        // an abort.
-                        _realtimeCts.Dispose();
                         _log.Info("Reading realtime measurement blocks stopped");
                     }
-                });
+                }) { IsBackground = true };
 
                 // The method returns true as soon as the thread has started. Failures inside the
                 // read loop are only logged and are never added to problems.
@@ -190,10 +189,10 @@ namespace UniversalDataRouter.Plugin.Interface
         {
             try
             {
-                // Cancel comes first and marks the loop as done while the thread has not yet
-                // disposed the token source. Abort then interrupts even a read that ignores the
-                // token, and Join blocks with no timeout until the finally block has run. If the
-                // receiver was never started, all three calls are skipped and the method returns true.
+                // Cancel comes first and marks the loop as done. Abort then interrupts even a read
+                // that ignores the token, and Join blocks with no timeout until the finally block
+                // has run. If the receiver was never started, all three calls are skipped and the
+                // method returns true.
                 _realtimeCts?.Cancel();
                 _realtimeThread?.Abort();
                 _realtimeThread?.Join();

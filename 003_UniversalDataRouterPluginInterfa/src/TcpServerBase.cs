@@ -63,9 +63,9 @@ namespace UniversalDataRouter.Plugin.Interface
         /// <returns></returns>
         protected bool CreateServer()
         {
-            // Only the int.MinValue value that means "no port" is checked here. Any other value is
-            // passed on to IPEndPoint when the thread runs.
-            if (_port == int.MinValue)
+            // int.MinValue, which means "no port", fails here like every other value outside the
+            // port range, which IPEndPoint would refuse on the thread.
+            if (_port < IPEndPoint.MinPort || _port > IPEndPoint.MaxPort)
             {
                 _log.Error($"Invalid port number given: {_port}");
                 return false;
@@ -76,7 +76,7 @@ namespace UniversalDataRouter.Plugin.Interface
             _thread = new Thread(() =>
             {
                 var clients = new List<TcpClient>();
-                Thread clientThread = null;
+                var clientThreads = new List<Thread>();
                 var localEndpoint = new IPEndPoint(IPAddress.Any, _port);
                 _listener = new TcpListener(localEndpoint);
                 var connectionSettings = new TcpIpConnectionSettingsModel();
@@ -105,11 +105,10 @@ namespace UniversalDataRouter.Plugin.Interface
                         var client = _listener.AcceptTcpClient();
                         _log.Info("Client connected");
 
-                        // Every accepted client is kept so it can be closed at shutdown.
-                        // clientThread holds only the thread returned for the most recent client,
-                        // so only that thread is joined in the finally block.
+                        // Every accepted client and its handler thread are kept so they can be
+                        // closed and joined at shutdown.
                         clients.Add(client);
-                        clientThread = HandleClientConnection(client);
+                        clientThreads.Add(HandleClientConnection(client));
                     }
 
                 }
@@ -137,17 +136,19 @@ namespace UniversalDataRouter.Plugin.Interface
                         client.Close();
                     }
 
-                    // Join has no timeout, so shutdown waits until the last handler thread
-                    // returns.
-                    clientThread?.Join();
+                    // Join has no timeout, so shutdown waits until every handler thread returns.
+                    foreach (var clientThread in clientThreads)
+                    {
+                        clientThread?.Join();
+                    }
 
                     _log.Info("TCP server listener stopped");
                     OnServerStopped(connectionSettings);
                 }
             });
 
-            // This is always true because _thread was just assigned. Problems with the port or the
-            // socket only show up in the log once the thread runs.
+            // This is always true because _thread was just assigned. Problems with the socket,
+            // such as a port in use, only show up in the log once the thread runs.
             return _thread != null;
         }
 

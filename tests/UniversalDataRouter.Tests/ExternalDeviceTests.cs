@@ -85,7 +85,9 @@ namespace UniversalDataRouter.Tests
                 var data = client.ExecuteQuery("DATA?");
                 Assert.Matches(@"^([0-9.]+,[0-9]+0;)+[0-9.]+,[0-9]+0$", data);
                 var timestamp = double.Parse(data.Split(',')[0], System.Globalization.CultureInfo.InvariantCulture);
-                Assert.InRange(timestamp, DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 10, DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 1);
+                // NTP seconds, counted from 1900.
+                var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 2208988800;
+                Assert.InRange(timestamp, now - 10, now + 1);
                 Assert.Equal("OK", client.ExecuteQuery("STOP"));
                 Assert.True(Eventually(() => client.ExecuteQuery("RUNNING?") == "0"));
                 Assert.StartsWith("ERROR;", client.ExecuteQuery("BOGUS"));

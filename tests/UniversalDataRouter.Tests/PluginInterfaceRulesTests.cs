@@ -1,10 +1,12 @@
 /*
  * Rules of the plugin interface that need no plugin: event parsing, payload formats, the choice of
- * a topic's template and the time conversions.
+ * a topic's template, the time conversions and stopping a realtime receiver.
  */
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
+using System.Threading;
 using Newtonsoft.Json;
 using UniversalDataRouter.Plugin.Interface;
 using UniversalDataRouter.Plugin.Interface.Entities;
@@ -13,6 +15,7 @@ using UniversalDataRouter.Plugin.Interface.Entities.Enums;
 using UniversalDataRouter.Plugin.Interface.Entities.TopicPayload;
 using UniversalDataRouter.Plugin.Interface.Interfaces;
 using Xunit;
+using static UniversalDataRouter.Tests.TestHelper;
 
 namespace UniversalDataRouter.Tests
 {
@@ -94,17 +97,39 @@ namespace UniversalDataRouter.Tests
             Assert.Equal(1u, fromNanoseconds.Seconds);
             Assert.Equal(2147483648u, fromNanoseconds.NtpFractions);
             Assert.Equal(500000000u, fromNanoseconds.NanosecondFractions);
+            Assert.Equal(1700000000u, new NtpTimeStamp(1700000000999999999UL).Seconds);
             var fromDouble = new NtpTimeStamp(2.25);
             Assert.Equal(2u, fromDouble.Seconds);
             Assert.Equal(1073741824u, fromDouble.NtpFractions);
             Assert.Equal("2.25", fromDouble.ToString(CultureInfo.InvariantCulture));
 
-            var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0;
+            // NTP seconds count from 1900.
+            var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0 + 2208988800;
             Assert.InRange(TimeStamp.GetNtpTimeStampUtcNow().AsDouble, now - 1, now + 1);
 
             Assert.Equal(15000000, Helper.TimeAsTicks(1.5));
             Assert.Equal(new DateTime(1970, 1, 1, 0, 0, 1, DateTimeKind.Utc).Ticks, Helper.TimeSince1970AsTicks(1));
             Assert.Equal(new DateTime(2000, 1, 1, 0, 0, 0, 500, DateTimeKind.Utc).Ticks, Helper.TimeSince2000AsTicks(0.5));
+        }
+
+        private class FailingReceiver : RealtimeConsumerBase<ExternalDeviceChannelSettingsModel<ChannelMappingModel>, ChannelMappingModel>
+        {
+            protected override void ReadRealtimeDataMeasurements(CancellationToken cancellationToken) => throw new IOException("Device gone");
+
+            public bool StopAfterTheReadLoopFailed(List<IPluginProblem> problems)
+            {
+                Assert.True(StartRealtimeReceiver("device", problems, null));
+                Assert.True(Eventually(() => !IsRealtimeRunning));
+                return StopRealtimeReceiver("device", problems, null);
+            }
+        }
+
+        [Fact]
+        public void RealtimeReceiver_StopsWithoutProblems_AfterItsReadLoopFailed()
+        {
+            var problems = new List<IPluginProblem>();
+            Assert.True(new FailingReceiver().StopAfterTheReadLoopFailed(problems));
+            Assert.Empty(problems);
         }
     }
 }

@@ -11,6 +11,8 @@ using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using Newtonsoft.Json.Linq;
+using UniversalDataRouter.Plugin.Interface;
+using UniversalDataRouter.Plugin.Interface.Interfaces;
 using Xunit;
 using static UniversalDataRouter.Tests.TestHelper;
 
@@ -74,6 +76,44 @@ namespace UniversalDataRouter.Tests
             var logFile = problems.Split(new[] { "For more details see log file: " }, StringSplitOptions.None)[1];
             Assert.True(File.Exists(logFile));
             Assert.Contains("Plugin registered: FileProducer", File.ReadAllText(logFile));
+        }
+
+        public class ScanThrowingPlugin : IPlugin
+        {
+            public ScanThrowingPlugin() => throw new InvalidOperationException("A broken plugin");
+            public string Name => nameof(ScanThrowingPlugin);
+            public string Description => Name;
+            public IPluginInfo Info => null;
+        }
+
+        public class ScanLaterPlugin : IPlugin
+        {
+            // Made only while its test runs, so no other scan lists it.
+            public ScanLaterPlugin()
+            {
+                if (AppDomain.CurrentDomain.GetData(nameof(ScanLaterPlugin)) == null) throw new InvalidOperationException("Outside its test");
+            }
+            public string Name => nameof(ScanLaterPlugin);
+            public string Description => Name;
+            public IPluginInfo Info => null;
+        }
+
+        [Fact]
+        public void LoadPlugins_SkipsAPluginThatCannotBeMade_AndScansTheRest()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "plugins-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            File.Copy(typeof(RouterTests).Assembly.Location, Path.Combine(folder, "ScanPlugins.dll"));
+            AppDomain.CurrentDomain.SetData(nameof(ScanLaterPlugin), true);
+            try
+            {
+                PluginFactory.LoadPlugins(folder);
+                Assert.Contains(PluginFactory.CreatePlugins(), plugin => plugin.Name == nameof(ScanLaterPlugin));
+            }
+            finally
+            {
+                AppDomain.CurrentDomain.SetData(nameof(ScanLaterPlugin), null);
+            }
         }
 
         [Fact]
@@ -187,6 +227,16 @@ namespace UniversalDataRouter.Tests
             Assert.True(Written("plant/average 0:1,2 1:3,4"));
             Assert.True(router.Transmit(new List<double[]> { new double[] { 5 } }, out problems), problems);
             Assert.True(Written("plant/custom 0:5"));
+
+            // A topic's format problem is the caller's; the publishing tasks queue none.
+            Assert.True(router.Disconnect(out problems), problems);
+            var mixed = new Router();
+            Assert.True(mixed.Configure("{ 'FileProducer': { 'OutputFile': '" + _output + "', 'Topics': [ { 'Path': 'bad', 'PayloadFormat': 'Custom', 'PayloadTemplateId': 9 }, { 'Path': 'raw', 'PayloadFormat': 'Json' }, { 'Path': 'raw2', 'PayloadFormat': 'Json' } ] } }", out problems), problems);
+            Assert.True(mixed.Connect(out problems), problems);
+            Assert.False(mixed.TransmitMultipleChannels(8, 2, 2, ref block, out problems));
+            Assert.Contains("Unsupported payload format for topic \"bad\"", ProblemMessages(problems));
+            Assert.True(Written("raw 0:1,2 1:3,4") && Written("raw2 0:1,2 1:3,4"));
+            Assert.False(Eventually(() => mixed.GetJsonLastTransmissionProblems(out problems) > 0, 500));
         }
 
         [Fact]
@@ -271,6 +321,11 @@ namespace UniversalDataRouter.Tests
                 Assert.Null(client.ExecuteQuery("again"));
             }
             Assert.Throws<SocketException>(() => new TcpClient("localhost", _echoPort));
+
+            var outOfRange = new Router();
+            Assert.True(outOfRange.Configure("{ 'EchoServer': { 'IpPort': 70000 } }", out problems), problems);
+            Assert.False(outOfRange.Start(out problems));
+            Assert.Equal("Starting the server failed", ProblemMessages(problems)[0]);
         }
     }
 }

@@ -7,7 +7,7 @@
  *   START;<channel>;...    -> OK (sample rate and buffer capacity from the device's DaqSettings)
  *   RUNNING?               -> 1 or 0
  *   COUNT?                 -> number of buffered measurements
- *   DATA?                  -> <timestamp in seconds>,<value>,... per measurement
+ *   DATA?                  -> <NTP timestamp: seconds since 1900>,<value>,... per measurement
  *   STOP                   -> OK
  */
 #region Using Directives

@@ -52,6 +52,7 @@ namespace UniversalDataRouter.Plugin.Interface.CommandClients.Serial
 
             try
             {
+                _serialPort?.Dispose();
                 _serialPort = new SerialPort
                               {
                                   PortName = _serialEndpoint.PortName,

@@ -37,6 +37,7 @@ namespace UniversalDataRouter.Plugin.Interface.CommandClients.TcpIp
 
             try
             {
+                _client?.Dispose();
                 _client = new TcpClient();
 
                 // ConnectAsync tries the resolved addresses in turn. If the connection is not made
@@ -68,7 +69,7 @@ namespace UniversalDataRouter.Plugin.Interface.CommandClients.TcpIp
             {
                 if (_client != null)
                 {
-                    _client.GetStream().Close();
+                    if (IsConnected) _client.GetStream().Close();
                     _client.Close();
                     _logger.Info("Disconnected");
                 }

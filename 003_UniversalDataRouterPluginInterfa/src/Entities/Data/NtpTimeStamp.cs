@@ -29,7 +29,7 @@ namespace UniversalDataRouter.Plugin.Interface.Entities.Data
         /// </summary>
         public NtpTimeStamp(ulong nanoSeconds)
         {
-            Seconds = Convert.ToUInt32(Math.Truncate(nanoSeconds / 1e9));
+            Seconds = Convert.ToUInt32(nanoSeconds / 1000000000);
             NtpFractions = Convert.ToUInt32((nanoSeconds - Convert.ToUInt64(Seconds * 1e9)) / 1e9 * Math.Pow(2, 32));
         }
 
@@ -87,15 +87,16 @@ namespace UniversalDataRouter.Plugin.Interface.Entities.Data
         }
 
         /// <summary>
-        /// Seconds count from the Unix epoch because the input is Unix milliseconds. For 1500 ms,
-        /// Seconds is 1, and 500 × 2^32 / 1000 gives 2147483648 fractions.
+        /// Seconds count from the NTP epoch, so the seconds from 1900 to the Unix epoch are added
+        /// to those of the Unix milliseconds. For 1500 ms, Seconds is 2208988801, and 500 × 2^32 /
+        /// 1000 gives 2147483648 fractions.
         /// </summary>
         private static NtpTimeStamp GetNtpTimeStamp(long unixTimeStampMilliseconds)
         {
             var timestamp_sec = unixTimeStampMilliseconds / 1000;
             double timestamp_fraction_sec = (unixTimeStampMilliseconds - timestamp_sec * 1000) * Math.Pow(2, 32) / 1000;
 
-            return new NtpTimeStamp(Convert.ToUInt32(timestamp_sec),Convert.ToUInt32(timestamp_fraction_sec));
+            return new NtpTimeStamp(Convert.ToUInt32(timestamp_sec + (new DateTime(1970,1,1).Ticks - new DateTime(1900,1,1).Ticks) / TimeSpan.TicksPerSecond),Convert.ToUInt32(timestamp_fraction_sec));
         }
     }
 }
