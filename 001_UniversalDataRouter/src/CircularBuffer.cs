@@ -1,9 +1,9 @@
 /*
  * Fixed-size queue in which _head and _tail are ever-increasing counters; a counter modulo
  * Capacity gives the slot, and Count is head minus tail. Enqueue reserves a slot by advancing
- * _head with a compare-exchange, then writes the item. Dequeue spins on its slot, swapping in null
- * until an item appears, then advances _tail. Null marks an empty slot, which is why null items
- * are rejected.
+ * _head with a compare-exchange, then writes the item. Dequeue, one consumer at a time, spins on
+ * its slot, swapping in null until an item appears, then advances _tail. Null marks an empty slot,
+ * which is why null items are rejected.
  */
 #region Using Directives
 
@@ -31,6 +31,11 @@ namespace UniversalDataRouter
         /// </summary>
         private long _head;
         private long _tail;
+        /// <summary>
+        /// Held by Dequeue from reading _tail to advancing it, so two consumers never take the
+        /// same slot.
+        /// </summary>
+        private readonly object _dequeueLock = new object();
 
         #endregion
 
@@ -95,20 +100,23 @@ namespace UniversalDataRouter
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public T Dequeue()
         {
-            var tail = Volatile.Read(ref _tail);
-
-            var idx = (int) (tail % Capacity);
-            T item;
-            do
+            lock (_dequeueLock)
             {
-                // The slot may be empty or reserved but not yet written, so this loops until a
-                // producer's write lands.
-                item = Interlocked.Exchange(ref _buffer[idx], default(T));
-            } while (item == null);
+                var tail = Volatile.Read(ref _tail);
 
-            Volatile.Write(ref _tail, tail + 1);
+                var idx = (int) (tail % Capacity);
+                T item;
+                do
+                {
+                    // The slot may be empty or reserved but not yet written, so this loops until a
+                    // producer's write lands.
+                    item = Interlocked.Exchange(ref _buffer[idx], default(T));
+                } while (item == null);
 
-            return item;
+                Volatile.Write(ref _tail, tail + 1);
+
+                return item;
+            }
         }
 
         #endregion

@@ -60,7 +60,8 @@ namespace UniversalDataRouter
         /// </summary>
         private Thread _dataAcquisitionThread;
         /// <summary>
-        /// Created and disposed inside the polling thread; cancelling it ends the loop.
+        /// Created before the polling thread starts and disposed when the next start replaces it;
+        /// cancelling it ends the loop.
         /// </summary>
         private CancellationTokenSource _dataAcquisitionCts;
 
@@ -219,6 +220,8 @@ namespace UniversalDataRouter
             }
             else
             {
+                _dataAcquisitionCts?.Dispose();
+                _dataAcquisitionCts = new CancellationTokenSource();
                 _dataAcquisitionThread = new Thread(() =>
                 {
                     // Calculate sleep time.
@@ -237,8 +240,6 @@ namespace UniversalDataRouter
                     {
                         // Create and activate channels.
                         _plugin.Start(out var pluginProblems);
-
-                        _dataAcquisitionCts = new CancellationTokenSource();
 
                         _Log.Info("Data acquisition started");
 
@@ -274,8 +275,6 @@ namespace UniversalDataRouter
                         {
                             channel.IsActive = false;
                         }
-
-                        _dataAcquisitionCts.Dispose();
 
                         _Log.Info("Data acquisition stopped");
                     }

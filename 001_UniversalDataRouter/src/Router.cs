@@ -62,7 +62,8 @@ namespace UniversalDataRouter
         private bool _isInitialized;
 
         /// <summary>
-        /// Command servers that started successfully; Terminate stops each of them.
+        /// Command servers that started successfully; Terminate or the next configuration stops
+        /// each of them.
         /// </summary>
         private readonly List<CommandServerBase> _servers = new List<CommandServerBase>();
         /// <summary>
@@ -106,10 +107,10 @@ namespace UniversalDataRouter
             var configuration = ParseConfiguration(jsonRouterConfig, problems);
             if (configuration != null)
             {
-                var jsonExternalDeviceSetting = string.Empty;
+                var jsonExternalDeviceSetting = "{}";
                 var externalDeviceSettings = Path.Combine(CommonDataPath, EXTERNAL_DEVICES_SETTINGS_FILE);
-                // When the file is absent, the settings text stays empty and is still handed to
-                // the server start-up.
+                // When the file is absent, the settings are an empty object, so no device finds
+                // settings of its own.
                 if (File.Exists(externalDeviceSettings))
                 {
                     jsonExternalDeviceSetting = File.ReadAllText(Path.Combine(CommonDataPath, EXTERNAL_DEVICES_SETTINGS_FILE));
@@ -1008,6 +1009,9 @@ namespace UniversalDataRouter
         /// </summary>
         private bool StartCommandServers(IReadOnlyList<ExternalDeviceModel> externalDevices, string jsonSettings, List<IPluginProblem> problems)
         {
+            // Servers of an earlier configuration are stopped first, so their ports are free.
+            StopCommandServers(problems);
+
             var externalDevicesObject = ParseSettings(jsonSettings, "Parsing external device settings failed", problems);
             if (externalDevicesObject == null)
             {
@@ -1069,11 +1073,12 @@ namespace UniversalDataRouter
         private bool StopCommandServers(List<IPluginProblem> problems)
         {
             var allOk = true;
-            // Stops each recorded server in the order it was started.
+            // Stops each recorded server in the order it was started, then forgets them.
             foreach (var server in _servers)
             {
                 server.Stop();
             }
+            _servers.Clear();
 
             _Log.Debug("Command servers stopped");
 

@@ -4,8 +4,12 @@
  * and a command client drives the acquisition; Terminate stops the servers.
  */
 using System;
+using System.Collections.Concurrent;
 using System.IO;
+using System.Linq;
 using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Text.RegularExpressions;
 using Xunit;
 using static UniversalDataRouter.Tests.RouterTests;
@@ -68,6 +72,8 @@ namespace UniversalDataRouter.Tests
                 Assert.Equal("", client.ExecuteQuery("DATA?"));
                 Assert.Equal("OK", client.ExecuteQuery("STOP"));
                 Assert.Equal("0", client.ExecuteQuery("RUNNING?"));
+                // Left running: the servers' shutdown stops it.
+                Assert.Equal("OK", client.ExecuteQuery("START;temperature"));
             }
 
             using (var device = ConnectDevice(_polledDevicePort))
@@ -90,12 +96,41 @@ namespace UniversalDataRouter.Tests
                 Assert.InRange(timestamp, now - 10, now + 1);
                 Assert.Equal("OK", client.ExecuteQuery("STOP"));
                 Assert.True(Eventually(() => client.ExecuteQuery("RUNNING?") == "0"));
+                Assert.Equal("OK", client.ExecuteQuery("STOP"));
                 Assert.StartsWith("ERROR;", client.ExecuteQuery("BOGUS"));
             }
+
+            // A new configuration replaces the running servers.
+            Assert.True(router.Initialize(Configuration($"{{ 'Identifier': 'DEV2', 'Plugin': 'LineDevice', 'Port': {_realtimePort} }}"), out problems), problems);
+            using (var client = Connect(_realtimePort)) Assert.Equal("DEV2", client.ExecuteQuery("NAME?"));
+            Assert.True(Refused(_polledPort));
 
             router.Terminate();
             Assert.Throws<SocketException>(() => new TcpClient("localhost", _realtimePort));
             Assert.True(Eventually(() => Refused(_polledDevicePort)));
+        }
+
+        [Fact]
+        public void MeasurementBuffer_GivesEveryItemToExactlyOneOfTwoConsumers()
+        {
+            var type = typeof(Router).Assembly.GetType("UniversalDataRouter.CircularBuffer`1").MakeGenericType(typeof(object));
+            var buffer = Activator.CreateInstance(type, 100);
+            var enqueue = type.GetMethod("Enqueue");
+            var dequeue = type.GetMethod("Dequeue");
+            const int count = 20000;
+            var producer = Task.Run(() =>
+            {
+                for (var i = 0; i < count; i++)
+                    while (!(bool)enqueue.Invoke(buffer, new object[] { i })) Thread.Yield();
+            });
+            var taken = new ConcurrentBag<object>();
+            var consumers = Enumerable.Range(0, 2).Select(_ => Task.Run(() =>
+            {
+                for (var i = 0; i < count / 2; i++) taken.Add(dequeue.Invoke(buffer, null));
+            })).ToArray();
+
+            Assert.True(Task.WaitAll(consumers.Append(producer).ToArray(), 10000));
+            Assert.Equal(Enumerable.Range(0, count), taken.Cast<int>().OrderBy(i => i));
         }
 
         [Fact]
@@ -110,8 +145,9 @@ namespace UniversalDataRouter.Tests
             Assert.Equal(new[] { "Wrong plugin interface type", "Create new consumer client plugin instance failed" }, ProblemMessages(problems));
 
             File.Delete(_settingsFile);
+            Assert.True(router.Initialize("{ 'ExternalDevices': [] }", out problems), problems);
             Assert.False(router.Initialize(Configuration(), out problems));
-            Assert.Equal(new[] { "Parsing external device settings failed" }, ProblemMessages(problems));
+            Assert.Equal(new[] { "Create new consumer client plugin instance failed", "Create new consumer client plugin instance failed" }, ProblemMessages(problems));
         }
     }
 }

@@ -119,16 +119,17 @@ namespace UniversalDataRouter.CatmanAddIns
         //------------------------------------------------------------------------
         public int InitFlagChannel(string auxChannelName, string refChannelName, out int flagChannelIndex)
         {
-            // Definitions are refused from BeforeJobStart until AfterAllJobs. The out index is 0
-            // on every error return.
-            if (IsJobStarted)
-            {
-                flagChannelIndex = 0;
-                return ErrorCodes.RPCPROC_JOB_NOT_STOPPED;
-            }
-
             lock (_flagChannelsLock)
             {
+                // Definitions are refused from BeforeJobStart until AfterAllJobs; the check is
+                // made under the lock that BeforeJobStart sets the flag under. The out index is 0
+                // on every error return.
+                if (IsJobStarted)
+                {
+                    flagChannelIndex = 0;
+                    return ErrorCodes.RPCPROC_JOB_NOT_STOPPED;
+                }
+
                 // A position of 0 from ChanPos is treated as a channel that does not exist.
                 var auxChannelPos = ((_clsIO)_catmanInterface.InOut).ChanPos(auxChannelName);
                 var refChannelPos = ((_clsIO)_catmanInterface.InOut).ChanPos(refChannelName);
@@ -260,11 +261,11 @@ namespace UniversalDataRouter.CatmanAddIns
         {
             // Marks the job as running, which blocks InitFlagChannel, and restarts the block count
             // for this job.
-            IsJobStarted = true;
             ReadBlockCounter = 0;
 
             lock (_flagChannelsLock)
             {
+                IsJobStarted = true;
                 for (var i = 0; i < _flagChannels.Count; ++i)
                 {
                     var flagChannel = _flagChannels[i];
