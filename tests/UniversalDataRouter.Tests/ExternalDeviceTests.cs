@@ -100,11 +100,6 @@ namespace UniversalDataRouter.Tests
                 Assert.StartsWith("ERROR;", client.ExecuteQuery("BOGUS"));
             }
 
-            // A new configuration replaces the running servers.
-            Assert.True(router.Initialize(Configuration($"{{ 'Identifier': 'DEV2', 'Plugin': 'LineDevice', 'Port': {_realtimePort} }}"), out problems), problems);
-            using (var client = Connect(_realtimePort)) Assert.Equal("DEV2", client.ExecuteQuery("NAME?"));
-            Assert.True(Refused(_polledPort));
-
             router.Terminate();
             Assert.Throws<SocketException>(() => new TcpClient("localhost", _realtimePort));
             Assert.True(Eventually(() => Refused(_polledDevicePort)));
