@@ -2,7 +2,7 @@
  * Start of the catman RPC add-in: does catman's part and no more, with the stand-in host objects.
  * It builds the IO channel table and the DAQ block sizes from a channel file (one channel a line:
  * name, sample rate group, oversample factor, block size), points GetUserDir at the shipped user
- * directory (001_UniversalDataRouter) or the one named on the command line, creates the add-in,
+ * directory (UniversalDataRouter) or the one named on the command line, creates the add-in,
  * binds it and runs it as catman does, and prints VersionString and CanUnload. Then each line of
  * standard input is an auto-execute stage number with an optional parameter: a file name for the
  * project stages, a file handle for the file-close stages. At the end of input it exits.
@@ -25,7 +25,7 @@ namespace CatmanHost
                 return 2;
             }
 
-            var userDir = args.Length == 2 ? args[1] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../001_UniversalDataRouter");
+            var userDir = args.Length == 2 ? args[1] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../UniversalDataRouter");
             var easy = new Easy(Path.GetFullPath(userDir));
             var io = new InOut();
             var daq = new Daq();

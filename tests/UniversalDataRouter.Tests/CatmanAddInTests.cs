@@ -36,7 +36,7 @@ namespace UniversalDataRouter.Tests
         public void Run_WithTheShippedFiles_StartsTheRpcServerAndShowsBothLedsYellow()
         {
             var setup = new CatmanHostSetup();
-            setup.Easy.UserDir = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../001_UniversalDataRouter"));
+            setup.Easy.UserDir = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../UniversalDataRouter"));
             setup.AddIn.Run();
 
             Assert.Empty(setup.Easy.MessageBoxes);
