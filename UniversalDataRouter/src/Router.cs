@@ -900,7 +900,7 @@ namespace UniversalDataRouter
                 // An empty plugin name addresses every client plugin; otherwise only plugins whose
                 // name matches exactly (ordinal and case-sensitive) are run, and a name that
                 // matches none succeeds without running anything.
-                if (!string.IsNullOrEmpty(eventInfoModel.PluginName) && !((IPlugin)clientPlugin).Name.Equals(eventInfoModel.PluginName))
+                if (!string.IsNullOrEmpty(eventInfoModel.PluginName) && !clientPlugin.Name.Equals(eventInfoModel.PluginName))
                 {
                     continue;
                 }
@@ -936,7 +936,7 @@ namespace UniversalDataRouter
             // plugin is connected. A name that selects none also gives true, because All over an
             // empty sequence is true. IsConnected passes null and so requires all client plugins
             // to be connected.
-            return _clientPlugins.Count != 0 && _clientPlugins.Where(clientPlugin => string.IsNullOrEmpty(pluginName) || pluginName.Equals(((IPlugin)clientPlugin).Name)).All(clientPlugin => clientPlugin.IsConnected);
+            return _clientPlugins.Count != 0 && _clientPlugins.Where(clientPlugin => string.IsNullOrEmpty(pluginName) || pluginName.Equals(clientPlugin.Name)).All(clientPlugin => clientPlugin.IsConnected);
         }
 
         /// <inheritdoc />
@@ -964,7 +964,7 @@ namespace UniversalDataRouter
         {
             // The name is compared exactly; an unknown name yields a serialized, empty
             // PreparationsModel instead of an error.
-            var clientPlugin = _clientPlugins.FirstOrDefault(item => pluginName.Equals(((IPlugin)item).Name));
+            var clientPlugin = _clientPlugins.FirstOrDefault(item => pluginName.Equals(item.Name));
             return clientPlugin == null ? JsonConvert.SerializeObject(new PreparationsModel()) : JsonConvert.SerializeObject(clientPlugin.CurrentPreparations);
         }
 
@@ -1125,7 +1125,7 @@ namespace UniversalDataRouter
         {
             var problems = new List<IPluginProblem>();
             // A null or empty name collects from every client plugin.
-            foreach (var clientPlugin in _clientPlugins.Where(clientPlugin => string.IsNullOrEmpty(pluginName) || pluginName.Equals(((IPlugin)clientPlugin).Name)))
+            foreach (var clientPlugin in _clientPlugins.Where(clientPlugin => string.IsNullOrEmpty(pluginName) || pluginName.Equals(clientPlugin.Name)))
             {
                 var pluginProblems = clientPlugin.TransmissionProblems;
                 // Drains the plugin's queue until TryDequeue finds it empty.

@@ -46,7 +46,7 @@ namespace UniversalDataRouter.Plugin.Interface.Entities
         public bool InitializeCalculation(double samplingRate, List<IPluginProblem> problems)
         {
             _Log.Info($"Calculation: {Name}, Type: {Type}, Reduction: {Reduction}, SamplingRate: {samplingRate}");
-            var plugin = (IPlugin)null;
+            IPlugin plugin = null;
             // The reduction counter restarts on every initialization.
             _reductionCount = 0;
             try

@@ -293,7 +293,7 @@ namespace UniversalDataRouter.CatmanAddIns
                     var currentBlockData = new double[currentBlockSize];
                     for (var j = 0; j < currentBlockSize; ++j)
                     {
-                        currentBlockData[j] = Convert.ToDouble(flagChannel.FlagValue);
+                        currentBlockData[j] = flagChannel.FlagValue;
                     }
                     // SetCurrentBlock takes a ref Array, so the double array is passed through an
                     // Array variable.
