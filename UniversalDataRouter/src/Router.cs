@@ -113,7 +113,7 @@ namespace UniversalDataRouter
                 // settings of its own.
                 if (File.Exists(externalDeviceSettings))
                 {
-                    jsonExternalDeviceSetting = File.ReadAllText(Path.Combine(CommonDataPath, EXTERNAL_DEVICES_SETTINGS_FILE));
+                    jsonExternalDeviceSetting = File.ReadAllText(externalDeviceSettings);
                 }
 
                 // StartCommandServers tries every device before returning, so problems from all
@@ -1072,7 +1072,6 @@ namespace UniversalDataRouter
 
         private bool StopCommandServers(List<IPluginProblem> problems)
         {
-            var allOk = true;
             // Stops each recorded server in the order it was started, then forgets them.
             foreach (var server in _servers)
             {
@@ -1082,7 +1081,7 @@ namespace UniversalDataRouter
 
             _Log.Debug("Command servers stopped");
 
-            return allOk;
+            return true;
         }
 
         /// <summary>

@@ -184,8 +184,7 @@ namespace VlcPlayerLib
                 {
                     return VideoLengthTotalMilliseconds;
                 }
-                var toRet = _mediaPlayer?.Time ?? -1;
-                return toRet;
+                return _mediaPlayer?.Time ?? -1;
             }
             set
             {
@@ -419,8 +418,7 @@ namespace VlcPlayerLib
         {
             // Builds the method name, an @ sign, a local timestamp in day.month.year form with
             // ten-thousandths of a second, then the exception text.
-            var toRet = $"{methodName}@{System.DateTime.Now:d.M.yyyy HH:mm:ss.ffff}: {ex.Message}";
-            return toRet;
+            return $"{methodName}@{System.DateTime.Now:d.M.yyyy HH:mm:ss.ffff}: {ex.Message}";
         }
     }
 }

@@ -102,16 +102,14 @@ namespace UniversalDataRouter.CatmanAddIns
             // when the state has not changed.
             if (isConnected)
             {
-                var iconId = LEDID_GREEN;
-                ((_clsRibbon)_catmanInterface.Ribbon).SetIcon(CHANCONFIG_LED_NAME, iconId);
-                ((_clsRibbon)_catmanInterface.Ribbon).SetIcon(VISUAL_LED_NAME, iconId);
+                ((_clsRibbon)_catmanInterface.Ribbon).SetIcon(CHANCONFIG_LED_NAME, LEDID_GREEN);
+                ((_clsRibbon)_catmanInterface.Ribbon).SetIcon(VISUAL_LED_NAME, LEDID_GREEN);
                 ((_clsRibbon)_catmanInterface.Ribbon).AddMessageBarMessage("Info", "RPC client connected", 1);
             }
             else
             {
-                var iconId = LEDID_YELLOW;
-                ((_clsRibbon)_catmanInterface.Ribbon).SetIcon(CHANCONFIG_LED_NAME, iconId);
-                ((_clsRibbon)_catmanInterface.Ribbon).SetIcon(VISUAL_LED_NAME, iconId);
+                ((_clsRibbon)_catmanInterface.Ribbon).SetIcon(CHANCONFIG_LED_NAME, LEDID_YELLOW);
+                ((_clsRibbon)_catmanInterface.Ribbon).SetIcon(VISUAL_LED_NAME, LEDID_YELLOW);
                 ((_clsRibbon)_catmanInterface.Ribbon).AddMessageBarMessage("Info", "RPC client disconnected", 1);
             }
         }

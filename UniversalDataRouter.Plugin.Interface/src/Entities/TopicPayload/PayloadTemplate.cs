@@ -87,16 +87,14 @@ namespace UniversalDataRouter.Plugin.Interface.Entities.TopicPayload
 
         private string GetCustomFormattedData(TopicDataItemModel topicData)
         {
-            var config = Configuration;
+            var format = Configuration.ValueFormat;
 
-            var format = config.ValueFormat;
-
-            var cp = config.ChannelData;
+            var channelData = Configuration.ChannelData;
 
             // Builds one argument per configured entry, in order, so index i in Format refers to
             // the i-th entry. A Format index beyond this list makes string.Format throw
             // FormatException.
-            var argumentList = cp.Arguments.ToList();
+            var argumentList = channelData.Arguments.ToList();
 
             var args = new object[argumentList.Count];
 
@@ -145,7 +143,7 @@ namespace UniversalDataRouter.Plugin.Interface.Entities.TopicPayload
                     case PayloadTemplateArgument.Samples:
                         // Wraps the formatted samples in the array sequences, for example
                         // "[1.00,2.00]" with brackets and a comma.
-                        args[i] = cp.ArrayConfig.BeginSequence + string.Join(cp.ArrayConfig.Separator, topicData.Samples.Select(d => d.ToString(format, CultureInfo.InvariantCulture))) + cp.ArrayConfig.EndSequence;
+                        args[i] = channelData.ArrayConfig.BeginSequence + string.Join(channelData.ArrayConfig.Separator, topicData.Samples.Select(d => d.ToString(format, CultureInfo.InvariantCulture))) + channelData.ArrayConfig.EndSequence;
                         break;
                     
                     default:
@@ -156,7 +154,7 @@ namespace UniversalDataRouter.Plugin.Interface.Entities.TopicPayload
 
             // For example, Format "{0}={1}" with the arguments Name and SamplesAverage gives
             // "T=1.50" for a channel named T.
-            return string.Format(cp.Format, args);
+            return string.Format(channelData.Format, args);
         }
 
         private string GetFormattedData(TopicDataItemModel topicData)
