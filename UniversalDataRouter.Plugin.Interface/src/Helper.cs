@@ -24,7 +24,7 @@ namespace UniversalDataRouter.Plugin.Interface
         {
             // A tick is 100 ns, so one second is 10,000,000 ticks. For example, 1.5 s gives
             // 15,000,000. The cast drops any fraction of a tick.
-            return (long)(time * 10000000);
+            return (long)(time * TimeSpan.TicksPerSecond);
         }
 
         /// <summary>
