@@ -235,7 +235,7 @@ namespace UniversalDataRouter.Plugin.Interface
                 if (channel.PublishOnlyCalculationsOnOff != default(TopicPayload.FormatOnOff))  
                     samples = Array.Empty<double>();
 
-                var label = new TopicPayload.TopicDataItemModel
+                var dataItem = new TopicPayload.TopicDataItemModel
                 {
                     Name = channel.Name,
                     Unit = channel.Unit,
@@ -249,7 +249,7 @@ namespace UniversalDataRouter.Plugin.Interface
                     NumberOfCalculations = calculationResults.Count,
                     Calculations = calculationResults
                 };
-                channelList.Add(label);
+                channelList.Add(dataItem);
             }
 
             return channelList;
@@ -363,31 +363,31 @@ namespace UniversalDataRouter.Plugin.Interface
         ///     Publishes channel samples mapped to clients topic as payload.
         /// </summary>
         /// <param name="topic">Channel topic.</param>
-        /// <param name="t">Timestamp of sample.</param>
-        /// <param name="s">Payload of sample.</param>
+        /// <param name="topicPath">Path the payload is published under.</param>
+        /// <param name="payload">Formatted payload.</param>
         /// <param name="publishProblems">Data publish problems.</param>
         /// <returns>The result of publishing payload.</returns>
-        protected abstract bool OnPublishTopic<T>(T topic, string t, string s, List<IPluginProblem> publishProblems) where T : TopicModel;
+        protected abstract bool OnPublishTopic<T>(T topic, string topicPath, string payload, List<IPluginProblem> publishProblems) where T : TopicModel;
 
         /// <summary>
         ///     Send a payload message to the client connection.
         /// </summary>
         /// <param name="topic">Channel topic.</param>
-        /// <param name="t">Timestamp of sample.</param>
+        /// <param name="topicPath">Path the samples are published under.</param>
         /// <param name="channelSamples">Channel samples with index.</param>
         /// <param name="publishProblems">Data publish problems.</param>
         /// <returns>The result of publishing payload.</returns>
-        protected abstract bool OnPublishBinary<T>(T topic, string t, List<KeyValuePair<int, double[]>> channelSamples, List<IPluginProblem> publishProblems) where T : TopicModel;
+        protected abstract bool OnPublishBinary<T>(T topic, string topicPath, List<KeyValuePair<int, double[]>> channelSamples, List<IPluginProblem> publishProblems) where T : TopicModel;
 
         /// <summary>
         ///     Send a payload message to the client connection.
         /// </summary>
         /// <param name="topic">Channel topic.</param>
-        /// <param name="t">Timestamp of sample.</param>
+        /// <param name="topicPath">Path the samples are published under.</param>
         /// <param name="samples">Channel samples with key of timer index.</param>
         /// <param name="publishProblems">Data publish problems.</param>
         /// <returns>The result of publishing payload.</returns>
-        protected abstract bool OnPublishBinary<T>(T topic, string t, KeyValuePair<int, double[]> samples, List<IPluginProblem> publishProblems) where T : TopicModel;
+        protected abstract bool OnPublishBinary<T>(T topic, string topicPath, KeyValuePair<int, double[]> samples, List<IPluginProblem> publishProblems) where T : TopicModel;
 
         #endregion
 

@@ -179,15 +179,15 @@ namespace UniversalDataRouter.Plugin.Interface
         /// <param name="plugin">The plugin instance.</param>
         private static void RegisterPlugin(IPlugin plugin)
         {
-            var pluginTypeName = plugin.Name;
+            var pluginName = plugin.Name;
             // Duplicate names are ignored, so the first type registered under a name stays, even
             // across several LoadPlugins calls.
-            if (_Plugins.ContainsKey(pluginTypeName))
+            if (_Plugins.ContainsKey(pluginName))
                 return;
             var pluginType = plugin.GetType();
             var assembly = pluginType.Assembly;
-            _Plugins.Add(pluginTypeName, new PluginInfo(assembly, pluginType));
-            _Log.Info($"Plugin registered: {pluginTypeName}; {assembly.FullName}; {pluginType.FullName}");
+            _Plugins.Add(pluginName, new PluginInfo(assembly, pluginType));
+            _Log.Info($"Plugin registered: {pluginName}; {assembly.FullName}; {pluginType.FullName}");
         }
 
         /// <summary>

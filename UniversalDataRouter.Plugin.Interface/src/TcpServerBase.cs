@@ -86,12 +86,12 @@ namespace UniversalDataRouter.Plugin.Interface
                     _listener.Start();
                     _log.Info("TCP server listener started");
 
-                    if (_listener.LocalEndpoint is IPEndPoint netData)
+                    if (_listener.LocalEndpoint is IPEndPoint boundEndpoint)
                     {
                         connectionSettings = new TcpIpConnectionSettingsModel
                         {
-                            IpAddress = netData.Address.ToString(),
-                            IpPort = netData.Port
+                            IpAddress = boundEndpoint.Address.ToString(),
+                            IpPort = boundEndpoint.Port
                         };
                     }
 

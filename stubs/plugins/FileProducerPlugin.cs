@@ -164,19 +164,19 @@ namespace UniversalDataRouter.StubPlugins
 
         #region Protected methods
 
-        protected override bool OnPublishTopic<T>(T topic, string t, string s, List<IPluginProblem> publishProblems)
+        protected override bool OnPublishTopic<T>(T topic, string topicPath, string payload, List<IPluginProblem> publishProblems)
         {
-            return Write(t, s, publishProblems);
+            return Write(topicPath, payload, publishProblems);
         }
 
-        protected override bool OnPublishBinary<T>(T topic, string t, List<KeyValuePair<int, double[]>> channelSamples, List<IPluginProblem> publishProblems)
+        protected override bool OnPublishBinary<T>(T topic, string topicPath, List<KeyValuePair<int, double[]>> channelSamples, List<IPluginProblem> publishProblems)
         {
-            return Write(t, string.Join(" ", channelSamples.Select(samples => FormatSamples(topic, samples))), publishProblems);
+            return Write(topicPath, string.Join(" ", channelSamples.Select(samples => FormatSamples(topic, samples))), publishProblems);
         }
 
-        protected override bool OnPublishBinary<T>(T topic, string t, KeyValuePair<int, double[]> samples, List<IPluginProblem> publishProblems)
+        protected override bool OnPublishBinary<T>(T topic, string topicPath, KeyValuePair<int, double[]> samples, List<IPluginProblem> publishProblems)
         {
-            return Write(t, FormatSamples(topic, samples), publishProblems);
+            return Write(topicPath, FormatSamples(topic, samples), publishProblems);
         }
 
         #endregion

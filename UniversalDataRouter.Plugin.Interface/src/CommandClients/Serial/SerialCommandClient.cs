@@ -33,9 +33,9 @@ namespace UniversalDataRouter.Plugin.Interface.CommandClients.Serial
                 // example "COM1, COM3, ". A failure here is only logged and does not stop
                 // construction.
                 string portNames = string.Empty;
-                foreach (var list in SerialPort.GetPortNames())
+                foreach (var portName in SerialPort.GetPortNames())
                 {
-                    portNames += list + ", ";
+                    portNames += portName + ", ";
                 }
 
                 _logger.Info("Available serial ports: " + portNames);
